@@ -133,9 +133,9 @@ namespace Keyport
         void Extract()
         {
             string root = Unique(Path.Combine(Path.GetDirectoryName(FinalPath), Path.GetFileNameWithoutExtension(FinalPath)));
-            // The trailing separator stops a sibling such as "name2" from passing the prefix test
-            // for "name".
-            string prefix = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            // The trailing platform separator stops a sibling such as "name2" from passing the
+            // prefix test for "name".
+            string prefix = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // A folder next to its archive, so clean archives have a clean root.
             using (var zip = ZipFile.OpenRead(FinalPath))
             {
