@@ -98,7 +98,7 @@ namespace Keyport
             timer.Start();
             ActiveControl = null;
 
-            if (Program.JustUpdated) footer.Notify("Updated to v1.1.26338.1747.", false);
+            if (Program.JustUpdated) footer.Notify("Updated to v" + BuildInfo.Version + ".", false);
         }
 
         // ──── updates ─────────────────────────────────────────────────────────

@@ -9,7 +9,7 @@ namespace Keyport;
 /// FSCTL_SET_SPARSE: sparse files are first-class on ext4, so a random-offset
 /// write allocates only the touched extent and unwritten holes stay unallocated.
 /// </summary>
-internal static class Native
+internal static partial class Native
 {
     /// <summary>
     /// Empty body: this call has no effect on the file.

@@ -16,7 +16,12 @@ namespace Keyport
         /// Inside an AppImage, APPIMAGE holds the path of the image file, not the extracted binary,
         /// so the image is the one that gets replaced.
         /// </summary>
+#if NETFRAMEWORK
+        // net48 has no Environment.ProcessPath; the program's file is its .exe (under Mono too).
+        public static string Exe { get { return Environment.GetEnvironmentVariable("APPIMAGE") ?? System.Reflection.Assembly.GetEntryAssembly().Location; } }
+#else
         public static string Exe { get { return Environment.GetEnvironmentVariable("APPIMAGE") ?? Environment.ProcessPath; } }
+#endif
 
         public static void Apply(string newFile)
         {
@@ -32,7 +37,9 @@ namespace Keyport
             try { File.Copy(newFile, me); }
             catch { try { File.Move(hold, me); } catch { } throw; }
             // A copied file may lack the execute bit, so rwxr-xr-x is set explicitly.
+#if !NETFRAMEWORK
             try { File.SetUnixFileMode(me, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute); } catch { }
+#endif
             try { File.Delete(newFile); } catch { }
         }
 
