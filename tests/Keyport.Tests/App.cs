@@ -2,9 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 
 namespace Keyport.Tests;
 
@@ -45,17 +42,4 @@ static class App
         if (!p.WaitForExit(120000)) p.Kill();
         return (p.ExitCode, output);
     }
-
-    /// <summary>A keyport:1: key as Links.FromKey reads it: the JSON XORed with "keyport", in base64url.</summary>
-    public static string Key(object fields)
-    {
-        byte[] data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(fields));
-        byte[] pad = Encoding.ASCII.GetBytes("keyport");
-        for (int i = 0; i < data.Length; i++) data[i] ^= pad[i % pad.Length];
-        return "keyport:1:" + Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-    }
-
-    public static string Sha(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
-
-    public static byte[] Random(int n) { var b = new byte[n]; new Random(n).NextBytes(b); return b; }
 }

@@ -9,9 +9,9 @@ public class CliTests
     public void Get_key_brings_the_file_over_several_connections_and_checks_it()
     {
         using var srv = new Server();
-        var data = App.Random(3 * 1024 * 1024 + 123);
+        var data = Server.Random(3 * 1024 * 1024 + 123);
         string home = App.Home(), dir = Path.Combine(home, "out"), cat = srv.Root + "cat.json";
-        string key = App.Key(new { url = srv.Put("game.bin", data), name = "Game", file = "game.bin", size = data.Length, sha256 = App.Sha(data), id = "game", ver = "1.0", cat });
+        string key = Server.Key(new { url = srv.Put("game.bin", data), name = "Game", file = "game.bin", size = data.Length, sha256 = Server.Sha(data), id = "game", ver = "1.0", cat });
 
         var (code, output) = App.Run(home, "--get", key, "--dir", dir, "--connections", "4");
 
@@ -29,9 +29,9 @@ public class CliTests
     public void Get_key_with_a_wrong_sha256_fails_and_leaves_no_file()
     {
         using var srv = new Server();
-        var data = App.Random(700000);
+        var data = Server.Random(700000);
         string home = App.Home(), dir = Path.Combine(home, "out");
-        string key = App.Key(new { url = srv.Put("game.bin", data), file = "game.bin", sha256 = App.Sha(new byte[1]) });
+        string key = Server.Key(new { url = srv.Put("game.bin", data), file = "game.bin", sha256 = Server.Sha(new byte[1]) });
 
         var (code, output) = App.Run(home, "--get", key, "--dir", dir);
 
@@ -57,9 +57,9 @@ public class CliTests
     public void Get_completes_when_the_server_answers_ranges_with_the_whole_file()
     {
         using var srv = new Server { IgnoreRanges = true };
-        var data = App.Random(2 * 1024 * 1024);
+        var data = Server.Random(2 * 1024 * 1024);
         string home = App.Home(), dir = Path.Combine(home, "out");
-        string key = App.Key(new { url = srv.Put("whole.bin", data), sha256 = App.Sha(data) });
+        string key = Server.Key(new { url = srv.Put("whole.bin", data), sha256 = Server.Sha(data) });
 
         var (code, output) = App.Run(home, "--get", key, "--dir", dir);
 
@@ -72,10 +72,10 @@ public class CliTests
     public void Updates_offers_a_newer_version_until_it_is_skipped()
     {
         using var srv = new Server();
-        var data = App.Random(1000);
+        var data = Server.Random(1000);
         string home = App.Sandbox, cat = srv.Root + "cat.json", url = srv.Put("game.bin", data);
-        Assert.Equal(0, App.Run(home, "--get", App.Key(new { url, name = "Game", id = "game", ver = "1.0", cat }), "--dir", Path.Combine(home, "out")).Code);
-        string v2 = App.Key(new { url, name = "Game", id = "game", ver = "1.2", cat });
+        Assert.Equal(0, App.Run(home, "--get", Server.Key(new { url, name = "Game", id = "game", ver = "1.0", cat }), "--dir", Path.Combine(home, "out")).Code);
+        string v2 = Server.Key(new { url, name = "Game", id = "game", ver = "1.2", cat });
         srv.Put("cat.json", "{\"games\":[{\"id\":\"game\",\"key\":\"" + v2 + "\",\"changelog\":[{\"version\":\"1.2\",\"notes\":[\"faster\"]}]}]}");
 
         var (code, output) = App.Run(home, "--updates");

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Threading;
 
 namespace Keyport.Tests;
@@ -12,6 +14,8 @@ sealed class Server : IDisposable
 {
     public readonly ConcurrentDictionary<string, byte[]> Files = new();
     public bool IgnoreRanges;
+    /// <summary>Milliseconds to wait after each 64 KiB sent, so a download stays running for a while.</summary>
+    public int Slow;
     public int RangeRequests;
     readonly HttpListener http = new();
     public readonly string Root;
@@ -52,7 +56,7 @@ sealed class Server : IDisposable
             string? range = ctx.Request.Headers["Range"];
             if (range != null && !IgnoreRanges && range.StartsWith("bytes="))
             {
-                var p = range[6..].Split('-');
+                var p = range.Substring(6).Split('-');
                 from = long.Parse(p[0]);
                 if (p[1].Length > 0) to = Math.Min(to, long.Parse(p[1]));
                 if (to > from) Interlocked.Increment(ref RangeRequests);
@@ -60,11 +64,31 @@ sealed class Server : IDisposable
                 res.Headers["Content-Range"] = "bytes " + from + "-" + to + "/" + data.Length;
             }
             res.ContentLength64 = to - from + 1;
-            res.OutputStream.Write(data, (int)from, (int)(to - from + 1));
+            for (long at = from; at <= to; at += 65536)
+            {
+                res.OutputStream.Write(data, (int)at, (int)Math.Min(65536, to - at + 1));
+                if (Slow > 0) Thread.Sleep(Slow);
+            }
         }
         catch { }
         finally { try { res.Close(); } catch { } }
     }
 
     public void Dispose() { try { http.Stop(); } catch { } }
+
+    /// <summary>A keyport:1: key as Links.FromKey reads it: the JSON XORed with "keyport", in base64url.</summary>
+    public static string Key(object fields)
+    {
+        byte[] data = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(fields));
+        byte[] pad = Encoding.ASCII.GetBytes("keyport");
+        for (int i = 0; i < data.Length; i++) data[i] ^= pad[i % pad.Length];
+        return "keyport:1:" + Convert.ToBase64String(data).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    }
+
+    public static string Sha(byte[] data)
+    {
+        using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+    }
+
+    public static byte[] Random(int n) { var b = new byte[n]; new Random(n).NextBytes(b); return b; }
 }

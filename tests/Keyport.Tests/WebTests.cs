@@ -76,8 +76,8 @@ public class WebTests(WebApp app)
     public void Added_key_downloads_to_done()
     {
         using var srv = new Server();
-        var data = App.Random(1500000);
-        string key = App.Key(new { url = srv.Put("web.bin", data), name = "Web", file = "web.bin", sha256 = App.Sha(data) });
+        var data = Server.Random(1500000);
+        string key = Server.Key(new { url = srv.Put("web.bin", data), name = "Web", file = "web.bin", sha256 = Server.Sha(data) });
 
         Assert.Equal(HttpStatusCode.OK, app.Post("/api/add", JsonSerializer.Serialize(new { text = key })).Code);
 
