@@ -17,6 +17,7 @@ sealed class Server : IDisposable
     /// <summary>Milliseconds to wait after each 64 KiB sent, so a download stays running for a while.</summary>
     public int Slow;
     public int RangeRequests;
+    public long Served;
     readonly HttpListener http = new();
     public readonly string Root;
 
@@ -67,6 +68,7 @@ sealed class Server : IDisposable
             for (long at = from; at <= to; at += 65536)
             {
                 res.OutputStream.Write(data, (int)at, (int)Math.Min(65536, to - at + 1));
+                Interlocked.Add(ref Served, Math.Min(65536, to - at + 1));
                 if (Slow > 0) Thread.Sleep(Slow);
             }
         }
