@@ -152,8 +152,8 @@ internal static class Program
         s = (s ?? "").Trim();
         if (s.StartsWith("file://")) s = Uri.UnescapeDataString(s[7..]);
         // Keys are tested before paths, so text that looks like a key is never treated as a file
-        // name.
-        if (Links.LooksLikeKey(s)) return Links.FromKey(s);
+        // name. A .keyport file's plain JSON, as Window.Handoff passes it on, is a key too.
+        if (Links.LooksLikeKey(s) || s.StartsWith("{")) return Links.FromKey(s);
         // The length cap avoids probing the file system with very long pasted text.
         if (s.Length < 4096 && File.Exists(s)) return Links.FromKeyFile(s);
         if (Links.IsHttp(s)) return new Job { Url = s, Name = s };

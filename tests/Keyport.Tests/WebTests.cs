@@ -94,10 +94,12 @@ public class WebTests(WebApp app)
     [Fact]
     public void Second_start_hands_its_input_to_the_running_one()
     {
-        string link = "http://127.0.0.1:9/handed.zip";
-        var (code, _) = App.Run(app.Home, link);
+        // A .keyport file may hold the plain JSON; the second start hands on what it holds.
+        string file = Path.Combine(app.Home, "handed.keyport");
+        File.WriteAllText(file, "{\"url\":\"http://127.0.0.1:9/handed.zip\",\"name\":\"Handed\"}");
+        var (code, _) = App.Run(app.Home, file);
         Assert.Equal(0, code);
-        Assert.Equal(JsonValueKind.Object, Find(link).ValueKind);
+        Assert.Equal(JsonValueKind.Object, Find("Handed").ValueKind);
     }
 
     [Fact]
