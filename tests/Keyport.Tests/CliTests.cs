@@ -78,7 +78,14 @@ public class CliTests
         string v2 = Server.Key(new { url, name = "Game", id = "game", ver = "1.2", cat });
         srv.Put("cat.json", "{\"games\":[{\"id\":\"game\",\"key\":\"" + v2 + "\",\"changelog\":[{\"version\":\"1.2\",\"notes\":[\"faster\"]}]}]}");
 
+        File.AppendAllText(Path.Combine(home, ".config", "Keyport", "catalogs.txt"), srv.Root + "gone.json\n");
+
         var (code, output) = App.Run(home, "--updates");
+        Assert.Equal(0, code);
+        Assert.Contains("UPDATE Game v1.0 -> v1.2", output);
+        Assert.Contains("! " + srv.Root + "gone.json: The file is no longer on the server (404).", output);
+        // Without a publisher key there is no app update to apply: --update-app ends after the check.
+        (code, output) = App.Run(home, "--update-app");
         Assert.Equal(0, code);
         Assert.Contains("UPDATE Game v1.0 -> v1.2", output);
 
