@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace Keyport.Tests;
 
-/// <summary>Runs the built keyport executable as a user does, with its own HOME, and makes keys.</summary>
+/// <summary>Runs the built keyport executable as a user does, with its own HOME.</summary>
 static class App
 {
     /// <summary>The home whose config folder this test process's own Config.Dir points at.</summary>

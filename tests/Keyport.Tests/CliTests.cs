@@ -77,7 +77,6 @@ public class CliTests
         Assert.Equal(0, App.Run(home, "--get", Server.Key(new { url, name = "Game", id = "game", ver = "1.0", cat }), "--dir", Path.Combine(home, "out")).Code);
         string v2 = Server.Key(new { url, name = "Game", id = "game", ver = "1.2", cat });
         srv.Put("cat.json", "{\"games\":[{\"id\":\"game\",\"key\":\"" + v2 + "\",\"changelog\":[{\"version\":\"1.2\",\"notes\":[\"faster\"]}]}]}");
-
         File.AppendAllText(Path.Combine(home, ".config", "Keyport", "catalogs.txt"), srv.Root + "gone.json\n");
 
         var (code, output) = App.Run(home, "--updates");
