@@ -835,7 +835,7 @@ namespace Keyport
                 try
                 {
                     string tmp = path + ".tmp";
-                    File.WriteAllText(tmp, sb.ToString(), Encoding.ASCII);
+                    File.WriteAllText(tmp, sb.ToString(), Encoding.UTF8);
                     // The text is written to a .tmp file and then swapped in, so a crash mid-write
                     // leaves the previous state file intact.
                     if (File.Exists(path)) File.Replace(tmp, path, null);

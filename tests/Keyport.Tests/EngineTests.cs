@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace Keyport.Tests;
@@ -30,6 +31,27 @@ public class EngineTests
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(dir, "r.bin")));
         Assert.InRange(srv.Served, data.Length - have, data.Length - have + 1);
         Assert.False(File.Exists(part + ".state"));
+    }
+
+    [Fact]
+    public void Paused_download_resumes_where_it_stopped_even_with_a_non_ascii_link()
+    {
+        using var srv = new Server { Slow = 100 };
+        var data = Server.Random(4 * 1024 * 1024);
+        var job = new Job { Url = srv.Put("p.bin", data) + "?from=café", FileName = "p.bin", Folder = App.Home(), Sha256 = Server.Sha(data) };
+        job.Start();
+        while (job.Downloaded < 1024 * 1024) Thread.Sleep(50);
+        job.Pause();
+        job.Wait(20000);
+        Assert.Equal(JobState.Paused, job.State);
+        srv.Slow = 0;
+
+        // As the next start restores it from the queue.
+        var again = new Job { Url = job.Url, FileName = job.FileName, Folder = job.Folder, Sha256 = job.Sha256 };
+        again.MarkPausedFromDisk();
+        Assert.Equal(job.Downloaded, again.Downloaded);
+        again.RunSync();
+        Assert.Equal(data, File.ReadAllBytes(again.FinalPath));
     }
 
     [Fact]
