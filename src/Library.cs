@@ -31,7 +31,9 @@ namespace Keyport
         /// </summary>
         private static readonly Encoding Utf8 = new UTF8Encoding(false);
 
-        public static List<Installed> Load()
+        // strict: a library that can't be read throws rather than reading as empty, for the callers
+        // that write the list back, which would otherwise erase every item in it.
+        public static List<Installed> Load(bool strict = false)
         {
             var list = new List<Installed>();
             lock (gate)
@@ -49,7 +51,7 @@ namespace Keyport
                             Skip = f.Length > 5 ? f[5] : "" });
                     }
                 }
-                catch { /* unreadable library is an empty library */ }
+                catch { if (strict) throw; /* otherwise an unreadable library is an empty library */ }
             }
             return list;
         }
@@ -77,29 +79,37 @@ namespace Keyport
             // never is.
             if (j == null || j.IsApp || j.Id == null || j.Catalog == null) return;
             RememberCatalog(j.Catalog);
-            // This read-modify-write is two separate locks, so concurrent Record or SkipVersion
-            // calls can overwrite each other.
-            List<Installed> list = Load();
-            Installed hit = list.FirstOrDefault(i => i.Catalog == j.Catalog && i.Id == j.Id);
-            if (hit == null) { hit = new Installed { Catalog = j.Catalog, Id = j.Id }; list.Add(hit); }
-            hit.Version = j.Version ?? "";
-            hit.Name = j.Name;
-            hit.Path = j.FinalPath ?? "";
-            // A new install clears any earlier "skip", so a later version prompts again.
-            hit.Skip = "";
-            Save(list);
+            // The read-modify-write holds the lock throughout, so concurrent Record or SkipVersion
+            // calls can't overwrite each other. A library that can't be read is left as it is.
+            lock (gate)
+            {
+                List<Installed> list;
+                try { list = Load(true); } catch { return; }
+                Installed hit = list.FirstOrDefault(i => i.Catalog == j.Catalog && i.Id == j.Id);
+                if (hit == null) { hit = new Installed { Catalog = j.Catalog, Id = j.Id }; list.Add(hit); }
+                hit.Version = j.Version ?? "";
+                hit.Name = j.Name;
+                hit.Path = j.FinalPath ?? "";
+                // A new install clears any earlier "skip", so a later version prompts again.
+                hit.Skip = "";
+                Save(list);
+            }
         }
 
         // "Don't ask again": quiet prompting for one version, without hiding the
         // update or changing what installed items are listed as.
         public static void SkipVersion(Job j)
         {
-            List<Installed> list = Load();
-            Installed hit = list.FirstOrDefault(i => i.Catalog == j.Catalog && i.Id == j.Id);
-            // A skip is only stored for an item that is already installed.
-            if (hit == null) return;
-            hit.Skip = j.Version ?? "";
-            Save(list);
+            lock (gate)
+            {
+                List<Installed> list;
+                try { list = Load(true); } catch { return; }
+                Installed hit = list.FirstOrDefault(i => i.Catalog == j.Catalog && i.Id == j.Id);
+                // A skip is only stored for an item that is already installed.
+                if (hit == null) return;
+                hit.Skip = j.Version ?? "";
+                Save(list);
+            }
         }
 
         // Remember a catalog the user installed from, so it can be listed later.

@@ -37,6 +37,14 @@ public class MainFormTests : IDisposable
         ui.Wait("typed.bin", JobState.Done);
         Assert.Equal(data, File.ReadAllBytes(Path.Combine(Ui.Saves, "typed.bin")));
         ui.Until(() => Library().Contains("\ttyped\t1.0\ttyped.bin\t"), "not recorded: " + Library());
+
+        // A library that can't be read just then keeps the items it has.
+        using (new FileStream(Path.Combine(Ui.Dir, "library.txt"), FileMode.Open, FileAccess.Read, FileShare.Write))
+        {
+            ui.Type(Key("held.bin", data, "held", "1.0"));
+            ui.Until(() => ui.Row("held.bin").LastState == JobState.Done, "held.bin never done");
+        }
+        Assert.Contains("\ttyped\t1.0\ttyped.bin\t", Library());
     }
 
     [Fact]
