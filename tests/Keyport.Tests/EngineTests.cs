@@ -40,7 +40,7 @@ public class EngineTests
         var data = Server.Random(4 * 1024 * 1024);
         var job = new Job { Url = srv.Put("p.bin", data) + "?from=café", FileName = "p.bin", Folder = App.Home(), Sha256 = Server.Sha(data) };
         job.Start();
-        while (job.Downloaded < 1024 * 1024) Thread.Sleep(50);
+        for (int i = 0; i < 400 && job.Downloaded < 1024 * 1024; i++) Thread.Sleep(50);
         job.Pause();
         job.Wait(20000);
         Assert.Equal(JobState.Paused, job.State);
