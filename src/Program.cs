@@ -82,7 +82,7 @@ internal static class Program
     {
         if (args[0] == "--version")
         {
-            Console.WriteLine("Keyport 1.1.26338.1821 (linux)" + (Publisher.Strict ? " · publisher " + Publisher.Fingerprint : " · open mode"));
+            Console.WriteLine("Keyport " + BuildInfo.Version + " (linux)" + (Publisher.Strict ? " · publisher " + Publisher.Fingerprint : " · open mode"));
             return 0;
         }
         if (args[0] == "--updates" || args[0] == "--update-app")
@@ -129,11 +129,11 @@ internal static class Program
 
     private static int CliUpdates(bool applyApp)
     {
-        Console.WriteLine("Keyport 1.1.26338.1821 · checking " + Library.Catalogs().Count + " catalog(s)");
+        Console.WriteLine("Keyport " + BuildInfo.Version + " · checking " + Library.Catalogs().Count + " catalog(s)");
         var result = Updater.Check();
         foreach (var err in result.Errors) Console.WriteLine("! " + err);
         foreach (var j in result.Games) Console.WriteLine("UPDATE {0} v{1} -> v{2}", j.Name, j.FromVersion, j.Version);
-        if (result.App != null) Console.WriteLine("APP    Keyport v{0} -> v{1}", "1.1.26338.1821", result.App.Version);
+        if (result.App != null) Console.WriteLine("APP    Keyport v{0} -> v{1}", BuildInfo.Version, result.App.Version);
         if (result.Games.Count == 0 && result.App == null) Console.WriteLine("up to date");
         if (!applyApp || result.App == null) return 0;
 

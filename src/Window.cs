@@ -321,7 +321,7 @@ internal static class Window
         using (var w = new Utf8JsonWriter(ms))
         {
             w.WriteStartObject();
-            w.WriteString("version", "1.1.26338.1821");
+            w.WriteString("version", BuildInfo.Version);
             w.WriteString("publisher", Publisher.Strict ? Publisher.Fingerprint : "");
             w.WriteString("folder", Config.Folder);
             w.WriteNumber("connections", Config.Connections);
