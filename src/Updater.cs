@@ -50,7 +50,7 @@ namespace Keyport
                 object al;
                 // Only while a publisher key signs. Without one HasNewer and Install refuse
                 // unsigned data anyway, so showing this would offer an update nothing applies.
-                if (Publisher.Strict && doc.TryGetValue("appLinux", out al) && al is Dictionary<string, object>)
+                if (Publisher.Strict && doc.TryGetValue(SelfUpdate.CatalogField, out al) && al is Dictionary<string, object>)
                 {
                     var ag = (Dictionary<string, object>)al;
                     var key = Str(ag, "key");
