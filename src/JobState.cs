@@ -1,10 +1,3 @@
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
-using System.Text.Encodings.Web;
-
 namespace Keyport
 {
     /// <summary>

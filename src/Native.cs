@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security;
 using Microsoft.Win32.SafeHandles;
 
 namespace Keyport;

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using Serializer = System.Web.Script.Serialization.JavaScriptSerializer;
 
 namespace Keyport
 {
