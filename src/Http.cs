@@ -30,7 +30,7 @@ namespace Keyport
             try
             {
                 // Add rather than overwrite, keeping whatever the OS already allows.
-                if ((int)ServicePointManager.SecurityProtocol != 0)
+                if (ServicePointManager.SecurityProtocol != 0)
                     ServicePointManager.SecurityProtocol = ServicePointManager.SecurityProtocol | SecurityProtocolType.Tls12;
             }
             catch { }

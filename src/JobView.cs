@@ -24,7 +24,7 @@ internal class JobView : LinkSurface
     {
         Job = job;
         LastState = job.State;
-        Dock = System.Windows.Forms.DockStyle.Top;
+        Dock = DockStyle.Top;
         Height = Theme.D(78); 
     }
 
